@@ -200,7 +200,7 @@ namespace AltoolsCleaner
                 try
                 {
                     cleaner = new Cleaner(cfg, dry);
-                    cleaner.LeftoversDryRun = false;
+                    cleaner.LeftoversDryRun = AppInfo.LeftoversTestOnly;
 
                     SetStep("실행 중인 프로그램을 끄는 중");
                     results.Add(cleaner.KillProcesses());
