@@ -36,7 +36,7 @@ public class CleanerTests : IDisposable
     {
         string exe = Path.Combine(_dir, "unins000.exe");
         File.WriteAllText(exe, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\nexit " + exitCode + "\n");
-        Process.Start("chmod", "+x " + exe).WaitForExit();
+        TestFiles.MakeExecutable(exe);
         return exe;
     }
 
@@ -137,15 +137,13 @@ public class CleanerTests : IDisposable
     [Fact]
     public void KillProcessesInADryRunNamesTheRunningProcess()
     {
-        string exe = Path.Combine(_dir, "kill" + _key.Substring(1, 6));
-        File.Copy("/bin/sleep", exe);
-        Process.Start("chmod", "+x " + exe).WaitForExit();
-        using (var p = Process.Start(exe, "30"))
+        string name = "kill" + _key.Substring(1, 6);
+        using (var p = TestFiles.StartNamed(_dir, name))
         {
             try
             {
-                var r = NewCleaner(true, new List<string> { Path.GetFileName(exe) + ".exe" }).KillProcesses();
-                Assert.Equal("끌 예정: " + Path.GetFileName(exe) + ".exe (1개)", r.Outcome);
+                var r = NewCleaner(true, new List<string> { name + ".exe" }).KillProcesses();
+                Assert.Equal("끌 예정: " + name + ".exe (1개)", r.Outcome);
                 Assert.False(p.HasExited);
             }
             finally { p.Kill(); p.WaitForExit(); }

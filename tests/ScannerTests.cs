@@ -145,15 +145,13 @@ public class ScannerTests : IDisposable
     [Fact]
     public void ScanProcessesCountsARunningProcess()
     {
-        string exe = Path.Combine(_dir, "scan" + _id.Substring(1, 6));
-        File.Copy("/bin/sleep", exe);
-        Process.Start("chmod", "+x " + exe).WaitForExit();
-        using (var p = Process.Start(exe, "30"))
+        string name = "scan" + _id.Substring(1, 6);
+        using (var p = TestFiles.StartNamed(_dir, name))
         {
             try
             {
-                var r = Run("ScanProcesses", new Settings { Processes = new List<string> { Path.GetFileName(exe) + ".exe" } });
-                Assert.Equal(new[] { Path.GetFileName(exe) + ".exe  (1개)" }, r.RunningProcesses);
+                var r = Run("ScanProcesses", new Settings { Processes = new List<string> { name + ".exe" } });
+                Assert.Equal(new[] { name + ".exe  (1개)" }, r.RunningProcesses);
             }
             finally { p.Kill(); p.WaitForExit(); }
         }
