@@ -115,14 +115,13 @@ public class CleanerTests : IDisposable
     }
 
     [Fact]
-    public void LeftoversDryRunOnlyListsWhatItWouldDelete()
+    public void ATestRunOnlyListsTheLeftoversItWouldDelete()
     {
         string folder = Path.Combine(_dir, "keep"), lnk = Path.Combine(_dir, "keep.lnk"), key = @"HKCU\Software\" + _key;
         Directory.CreateDirectory(folder);
         File.WriteAllText(lnk, "");
         Registry.CurrentUser.CreateSubKey(@"Software\" + _key).Close();
-        var cleaner = NewCleaner(false);
-        cleaner.LeftoversDryRun = true;
+        var cleaner = NewCleaner(true); // the confirm dialog's test-run option
 
         var results = new[] { cleaner.CleanFolders(new List<string> { folder }),
                               cleaner.CleanRegistry(new List<string> { key }),
