@@ -171,7 +171,15 @@ namespace AltoolsCleaner
                 }
 
                 // 4) 새 exe를 켠 채 이 창을 종료 (이 프로세스가 사라진 다음에 새 exe가 뒷정리를 함)
-                Process.Start(new ProcessStartInfo(exe, UpdatedArg) { UseShellExecute = true, WorkingDirectory = dir });
+                try
+                {
+                    Process.Start(new ProcessStartInfo(exe, UpdatedArg) { UseShellExecute = true, WorkingDirectory = dir });
+                }
+                catch
+                {
+                    try { File.Move(exe, newFile); File.Move(oldFile, exe); } catch { } // 새 exe를 켜지 못하면 되돌리기 시도
+                    throw;
+                }
                 Mouse.OverrideCursor = null;
                 Application.Current.Shutdown();
             }
