@@ -285,9 +285,9 @@ namespace AltoolsCleaner
                 return r;
             }
 
-            var done = new List<string>();
+            var partial = new List<string>();
             var pending = new List<string>();                  // 재부팅 때 지우도록 예약한 것
-            var failures = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+            var lockedFiles = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             int ok = 0;
 
             // 1차: 바로 지웁니다.
@@ -300,11 +300,11 @@ namespace AltoolsCleaner
                 failed.Add(new KeyValuePair<string, string>(f, err));
                 // The locked list is stored per folder so that the final pass can schedule exactly
                 // those files.
-                failures[f] = locked;
+                lockedFiles[f] = locked;
             }
 
             // 2차: 잠긴 파일을 쥔 탐색기를 다시 시작하고 남은 폴더를 한 번 더 지웁니다.
-            var allLocked = failures.Values.SelectMany(x => x).ToList();
+            var allLocked = lockedFiles.Values.SelectMany(x => x).ToList();
             if (allLocked.Count > 0)
             {
                 string lockers;
@@ -323,7 +323,7 @@ namespace AltoolsCleaner
                             string err = DeleteFolder(f.Key, out locked);
                             if (err == null) { ok++; Log.Add("폴더 지움 (탐색기 다시 시작 뒤): " + f.Key); continue; }
                             still.Add(new KeyValuePair<string, string>(f.Key, err));
-                            failures[f.Key] = locked;
+                            lockedFiles[f.Key] = locked;
                         }
                         // Only folders that failed a second time move on to reboot scheduling.
                         failed = still;
@@ -340,7 +340,7 @@ namespace AltoolsCleaner
             // 그래도 남은 것만 예약합니다.
             foreach (var f in failed)
             {
-                var locked = failures[f.Key];
+                var locked = lockedFiles[f.Key];
                 foreach (string x in locked) Log.Add("사용 중이라 못 지운 파일: " + x);
 
                 // A folder with no identified locked file cannot be scheduled and is reported as
@@ -353,18 +353,18 @@ namespace AltoolsCleaner
                     Log.Add("재부팅 때 지우도록 예약: " + f.Key);
                     continue;
                 }
-                done.Add(f.Key + (locked.Count > 0 ? "  (못 지운 파일 " + locked.Count + "개)" : ""));
+                partial.Add(f.Key + (locked.Count > 0 ? "  (못 지운 파일 " + locked.Count + "개)" : ""));
                 Log.Add("폴더 지우기 실패: " + f.Key + " — " + f.Value);
             }
 
             // Ok stays true when leftovers were only scheduled for reboot.
-            r.Ok = done.Count == 0;
+            r.Ok = partial.Count == 0;
             r.Outcome = ok + "개 지움";
             if (pending.Count > 0)
                 r.Outcome += "\n그중 " + pending.Count + "개는 사용 중인 파일이 있어 재부팅하면 마저 지워집니다:\n"
                            + string.Join("\n", pending);
-            if (done.Count > 0)
-                r.Outcome += "\n" + done.Count + "개는 일부만 지움 (재부팅 뒤 다시 해 보세요):\n" + string.Join("\n", done);
+            if (partial.Count > 0)
+                r.Outcome += "\n" + partial.Count + "개는 일부만 지움 (재부팅 뒤 다시 해 보세요):\n" + string.Join("\n", partial);
             return r;
         }
 

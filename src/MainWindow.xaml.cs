@@ -366,16 +366,16 @@ namespace AltoolsCleaner
         {
             // Only the first excluded entry gets its own uninstaller opened.
             if (_scan == null || _scan.Excluded.Count == 0 || _busy) return;
-            var ex = _scan.Excluded[0];
+            var entry = _scan.Excluded[0];
             if (MessageBox.Show(
-                "알약 자체 제거 창을 엽니다.\n\n" + ex.DisplayName +
+                "알약 자체 제거 창을 엽니다.\n\n" + entry.DisplayName +
                 "\n\n제거는 열린 창에서 직접 진행해 주세요. 다 지운 뒤 [다시 찾기]를 누르면 목록이 바뀝니다.",
                 "알툴즈 완전 삭제", MessageBoxButton.OKCancel, MessageBoxImage.Information,
                 MessageBoxResult.OK) != MessageBoxResult.OK) return;
 
-            var doneErr = Cleaner.OpenOwnUninstaller(ex);
-            if (doneErr != null)
-                MessageBox.Show("알약 제거 창을 열지 못했습니다.\n" + doneErr, "알툴즈 완전 삭제",
+            var error = Cleaner.OpenOwnUninstaller(entry);
+            if (error != null)
+                MessageBox.Show("알약 제거 창을 열지 못했습니다.\n" + error, "알툴즈 완전 삭제",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 

@@ -43,15 +43,15 @@ namespace AltoolsCleaner
             r.Programs = r.Programs.OrderBy(p => p.DisplayName).ToList();
         }
 
-        private static void ScanUninstallRoot(Settings cfg, ScanResult r, RegistryHive hive, string hiveName, string up)
+        private static void ScanUninstallRoot(Settings cfg, ScanResult r, RegistryHive hive, string hiveName, string uninstallPath)
         {
             // The 64-bit view is used so the path is read as given. The 32-bit branch is reached
             // through the explicit WOW6432Node path instead.
             using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
             {
                 RegistryKey root = null;
-                try { root = baseKey.OpenSubKey(up); }
-                catch (Exception ex) { r.Warnings.Add(hiveName + "\\" + up + " 읽기 실패: " + ex.Message); }
+                try { root = baseKey.OpenSubKey(uninstallPath); }
+                catch (Exception ex) { r.Warnings.Add(hiveName + "\\" + uninstallPath + " 읽기 실패: " + ex.Message); }
                 // A missing uninstall root (null) is not an error. Only an exception adds a
                 // warning.
                 if (root == null) return;
@@ -65,25 +65,25 @@ namespace AltoolsCleaner
                             using (RegistryKey sub = root.OpenSubKey(name))
                             {
                                 if (sub == null) continue;
-                                string dn = sub.GetValue("DisplayName") as string;
+                                string displayName = sub.GetValue("DisplayName") as string;
                                 // Subkeys without DisplayName are skipped entirely. They reach
                                 // neither Programs nor Excluded.
-                                if (string.IsNullOrEmpty(dn)) continue;                 // 표시 이름 없는 항목은 프로그램이 아님
+                                if (string.IsNullOrEmpty(displayName)) continue;        // 표시 이름 없는 항목은 프로그램이 아님
                                 string pub = sub.GetValue("Publisher") as string ?? "";
                                 // An entry goes on if it is excluded or its publisher matches a
                                 // keyword, so protected entries are collected even under other
                                 // publishers.
-                                bool excluded = cfg.IsExcluded(dn);
+                                bool excluded = cfg.IsExcluded(displayName);
 
                                 // 제외 대상도 아니고 정리 대상 게시자도 아니면 건너뛴다
                                 if (!excluded && !cfg.PublisherKeywords.Any(w => pub.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0))
                                     continue;
 
                                 var e = new UninstallEntry();
-                                e.DisplayName     = dn;
+                                e.DisplayName     = displayName;
                                 e.Version         = sub.GetValue("DisplayVersion") as string;
                                 e.Publisher       = sub.GetValue("Publisher") as string;
-                                e.RegistryPath    = hiveName + "\\" + up + "\\" + name;
+                                e.RegistryPath    = hiveName + "\\" + uninstallPath + "\\" + name;
                                 e.UninstallString = sub.GetValue("UninstallString") as string ?? "";
                                 e.QuietUninstallString = sub.GetValue("QuietUninstallString") as string ?? "";
                                 e.PerUser         = hive == RegistryHive.CurrentUser;
@@ -166,9 +166,9 @@ namespace AltoolsCleaner
             foreach (string f in cfg.Folders)
                 candidates.Add(Environment.ExpandEnvironmentVariables(f));
 
-            foreach (string up in UserProfileDirs())
+            foreach (string profile in UserProfileDirs())
                 foreach (string rel in cfg.UserFolders)
-                    candidates.Add(Path.Combine(up, rel));
+                    candidates.Add(Path.Combine(profile, rel));
 
             // Environment paths and per-profile paths can coincide, so duplicates are dropped
             // without regard to case.
@@ -276,10 +276,10 @@ namespace AltoolsCleaner
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu),
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory)
             };
-            foreach (string up in UserProfileDirs())
+            foreach (string profile in UserProfileDirs())
             {
-                roots.Add(Path.Combine(up, @"AppData\Roaming\Microsoft\Windows\Start Menu"));
-                roots.Add(Path.Combine(up, "Desktop"));
+                roots.Add(Path.Combine(profile, @"AppData\Roaming\Microsoft\Windows\Start Menu"));
+                roots.Add(Path.Combine(profile, "Desktop"));
             }
             // GetFolderPath can return an empty string, so empty entries are removed before
             // de-duplication.
