@@ -16,7 +16,7 @@ namespace AltoolsCleaner
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            JustUpdated = Array.IndexOf(e.Args, "--updated") >= 0;
+            JustUpdated = Array.IndexOf(e.Args, UpdateService.UpdatedArg) >= 0;
             // Subscribed before base.OnStartup so that exceptions raised while the main window is
             // built are caught as well.
             DispatcherUnhandledException += OnUnhandled;
@@ -152,7 +152,7 @@ namespace AltoolsCleaner
                 FilePath = null; // 남기지 못해도 지우기는 계속합니다.
             }
 
-            Add("알툴즈 완전 삭제 v" + AppInfo.Version + (dryRun ? "  [시험: 실제로 지우지 않음]" : ""));
+            Add(AppInfo.Title + " v" + AppInfo.Version + (dryRun ? "  [시험: 실제로 지우지 않음]" : ""));
             Add("PC: " + Environment.MachineName + "  사용자: " + Environment.UserName);
         }
 

@@ -38,7 +38,7 @@ namespace AltoolsCleaner
         {
             InitializeComponent();
 
-            Title = "알툴즈 완전 삭제 v" + AppInfo.Version;
+            Title = AppInfo.Title + " v" + AppInfo.Version;
             ChipVersion.Text = "v" + AppInfo.Version;
             ChipOs.Text = Environment.Is64BitOperatingSystem ? "Windows 64비트" : "Windows 32비트";
 
@@ -53,7 +53,7 @@ namespace AltoolsCleaner
             string cfgMsg;
             _cfg = Settings.Load(out cfgMsg);
             if (cfgMsg != null)
-                MessageBox.Show(cfgMsg, "알툴즈 완전 삭제", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(cfgMsg, AppInfo.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
 
             Loaded += OnLoaded;
         }
@@ -299,7 +299,7 @@ namespace AltoolsCleaner
             if (error != null)
             {
                 SetStatus("작업 중 오류가 났습니다: " + error.Message, "StErr");
-                MessageBox.Show("작업 중 오류가 났습니다.\n\n" + error.Message, "알툴즈 완전 삭제",
+                MessageBox.Show("작업 중 오류가 났습니다.\n\n" + error.Message, AppInfo.Title,
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
@@ -334,7 +334,7 @@ namespace AltoolsCleaner
             if (MessageBox.Show(
                 "지우는 중입니다.\n" +
                 "지금 닫으면 진행 중인 삭제가 중간에 멈춰서 알툴즈가 반쯤 지워진 상태로 남을 수 있습니다.\n\n" +
-                "그래도 닫을까요?", "알툴즈 완전 삭제",
+                "그래도 닫을까요?", AppInfo.Title,
                 MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
                 e.Cancel = true;
         }
@@ -370,12 +370,12 @@ namespace AltoolsCleaner
             if (MessageBox.Show(
                 "알약 자체 제거 창을 엽니다.\n\n" + entry.DisplayName +
                 "\n\n제거는 열린 창에서 직접 진행해 주세요. 다 지운 뒤 [다시 찾기]를 누르면 목록이 바뀝니다.",
-                "알툴즈 완전 삭제", MessageBoxButton.OKCancel, MessageBoxImage.Information,
+                AppInfo.Title, MessageBoxButton.OKCancel, MessageBoxImage.Information,
                 MessageBoxResult.OK) != MessageBoxResult.OK) return;
 
             var error = Cleaner.OpenOwnUninstaller(entry);
             if (error != null)
-                MessageBox.Show("알약 제거 창을 열지 못했습니다.\n" + error, "알툴즈 완전 삭제",
+                MessageBox.Show("알약 제거 창을 열지 못했습니다.\n" + error, AppInfo.Title,
                     MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
